@@ -1,0 +1,24 @@
+/*
+ * Holds compile-time constants for version numbers, product names for each host and platform, and
+ * the user agent string.
+ */
+namespace CYVERIA.Shared
+{
+    public static class PluginVersion
+    {
+        public const string MarketingVersion = "1.01";
+        public const string Display = "1.020";
+        public const string Assembly = "1.20.0.0";
+        /// <summary>
+        /// Built by concatenation, so it reads "1.01+build.1.020" and follows MarketingVersion
+        /// whenever that constant changes.
+        /// </summary>
+        public const string Informational = MarketingVersion + "+build.1.020";
+        public const string ProductName = "CYVERIA for CorelDRAW";
+        public const string CorelWindowsProductName = "CYVERIA for CorelDRAW — Windows";
+        public const string CorelMacProductName = "CYVERIA for CorelDRAW — macOS";
+        public const string IllustratorWindowsProductName = "CYVERIA for Adobe Illustrator — Windows";
+        public const string IllustratorMacProductName = "CYVERIA for Adobe Illustrator — macOS";
+        public const string UserAgent = "CYVERIA-CorelDRAW-Bridge/1.020";
+    }
+}
