@@ -17,10 +17,6 @@ using System.Windows.Controls;
 
 namespace CYVERIA.CorelPlugin {
     public sealed partial class CorelBridge {
-        private readonly PluginLogger _logger;
-
-        private const int CdrSvg = 1345;
-
         private void ExportSvgDirect(object document, string output, int exportRange) {
             object coreDocument = document;
             Type documentType = EnsureInteropType("IVGDocument");

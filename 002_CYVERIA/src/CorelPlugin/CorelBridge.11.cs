@@ -14,8 +14,6 @@ namespace CYVERIA.CorelPlugin
 {
     public sealed partial class CorelBridge
     {
-        private readonly PluginLogger _logger;
-
         /// <summary>
         /// Passing false to GetType returns null instead of throwing, so the loop keeps going until
         /// an assembly has the type, and the method returns null if none does.

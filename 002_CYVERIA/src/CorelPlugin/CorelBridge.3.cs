@@ -13,12 +13,6 @@ namespace CYVERIA.CorelPlugin
     public sealed partial class CorelBridge
     {
         /// <summary>
-        /// Host automation object; ActiveDocument and ActiveSelectionRange are read from it
-        /// late-bound.
-        /// </summary>
-        private readonly object _application;
-
-        /// <summary>
         /// Extrae solo el nombre del archivo guardado (sin hardcodear nada):
         /// Prioridad: FullFileName → Name (solo si hay FilePath).
         /// </summary>

@@ -17,14 +17,6 @@ namespace CYVERIA.CorelPlugin
 {
     public sealed partial class CorelBridge
     {
-        /// <summary>
-        /// Passed as the filter argument to ExportEx. The typed path converts it to the parameter's
-        /// enum type, and the late-bound path converts it through EnumValue.
-        /// </summary>
-        private const int CdrSvg = 1345;
-        private readonly dynamic _application;
-        private readonly PluginLogger _logger;
-
         public string ExportSelectionSvg(SelectionSnapshot snapshot)
         {
             // This check runs before any file system work, so a missing selection never creates

@@ -15,9 +15,6 @@ namespace CYVERIA.CorelPlugin
 {
     public sealed partial class CorelBridge
     {
-        private readonly dynamic _application;
-        private readonly PluginLogger _logger;
-
         /// <summary>
         /// Codes 1 and 2 map to range names. Any other code is returned as its invariant decimal
         /// string, so 7 becomes "7".

@@ -13,9 +13,6 @@ namespace CYVERIA.CorelPlugin
 {
   public sealed partial class CorelBridge
   {
-    private const string PreflightLayerName = "CYVERIA - Preflight";
-    private readonly dynamic _application;
-
     public void RenderPreflightMarks(PreflightResult result, SelectionSnapshot selection)
     {
       // Clearing comes before the null checks, so stale markers disappear even when there is
@@ -81,9 +78,9 @@ namespace CYVERIA.CorelPlugin
 
           if (issue.Code == "OPEN_PATH_BOX" || issue.Code == "NEON_ENDPOINTS")
           {
-            // The counter is shared across all issues. An odd count gives START and an even count
-            // gives END.
-            string endpointLabel = markerCounter % 2 == 1 ? "START" : "END";
+            // An endpoint issue's first location is its path's first point, and its second the
+            // last point.
+            string endpointLabel = ReferenceEquals(point, issue.Locations[0]) ? "START" : "END";
             try
             {
               dynamic label = layer.CreateArtisticText(x + radius, y + radius, endpointLabel);

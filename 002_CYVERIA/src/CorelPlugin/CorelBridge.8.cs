@@ -8,10 +8,6 @@ namespace CYVERIA.CorelPlugin
 {
     public sealed partial class CorelBridge
     {
-        private const string PreflightLayerName = "CYVERIA - Preflight";
-        private readonly dynamic _application;
-        private readonly PluginLogger _logger;
-
         public void ClearPreflightMarks()
         {
             try

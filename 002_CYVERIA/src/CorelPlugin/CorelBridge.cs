@@ -8,13 +8,21 @@ namespace CYVERIA.CorelPlugin
 {
     public sealed partial class CorelBridge
     {
+        /// <summary>
+        /// Passed as the filter argument to ExportEx. The typed path converts it to the parameter's
+        /// enum type, and the late-bound path converts it through EnumValue.
+        /// </summary>
         private const int CdrSvg = 1345;
         private const int CdrCurrentPage = 1;
         private const int CdrSelection = 2;
         private const int CdrMillimeter = 3;
         private const string PreflightLayerName = "CYVERIA - Preflight";
 
-        private readonly object _application;
+        /// <summary>
+        /// Host automation object; ActiveDocument and ActiveSelectionRange are read from it
+        /// late-bound.
+        /// </summary>
+        private readonly dynamic _application;
         private readonly PluginLogger _logger;
         private string _lastMeasurementSignature = string.Empty;
         public string HostVersion { get; private set; }
