@@ -15,7 +15,7 @@ using System.Xml;
 
 namespace CorelDrawStandIn
 {
-    public class Application
+    public sealed class Application
     {
         private static readonly Dictionary<int, double> MillimetresPerUnit = new Dictionary<int, double> { { 1, 25.4 }, { 3, 1.0 }, { 4, 10.0 }, { 14, 25.4 / 72.0 } };
 
