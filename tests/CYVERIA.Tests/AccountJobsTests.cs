@@ -173,6 +173,9 @@ namespace CYVERIA.Tests
 
             Assert.Equal(404, error.StatusCode);
             Assert.Equal("PLUGIN_ENDPOINT_NOT_AVAILABLE", error.ErrorCode);
+            var down = Assert.Throws<ApiException>(() => new ApiClient(TestSupport.FreeOrigin()).Logout("token"));
+            Assert.Equal(0, down.StatusCode);
+            Assert.Equal("BACKEND_UNAVAILABLE", down.ErrorCode);
         }
 
         [Fact]

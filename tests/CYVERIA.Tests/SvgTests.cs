@@ -74,6 +74,17 @@ namespace CYVERIA.Tests
         }
 
         [Fact]
+        public void ALineAfterACloseStartsANewSubpath()
+        {
+            GeometryDocument document = Read("<path d='M0 0 H10 V10 Z L0 10'/>");
+
+            Assert.Equal(2, document.Paths.Count);
+            Assert.Equal(50, System.Math.Abs(document.Paths[0].SignedAreaMm2), 6);
+            AssertPoint(0, 0, document.Paths[1].Points[0]);
+            AssertPoint(0, 10, document.Paths[1].Points[1]);
+        }
+
+        [Fact]
         public void HiddenShapesAreLeftOutButFlagged()
         {
             GeometryDocument document = Read(

@@ -330,19 +330,19 @@ namespace CYVERIA.CorelPlugin
             if (!string.IsNullOrWhiteSpace(accessToken))
                 request.Headers[HttpRequestHeader.Authorization] = "Bearer " + accessToken;
 
-            if (body != null)
-            {
-                var bytes = Encoding.UTF8.GetBytes(_json.Serialize(body));
-                // Uses the byte count, not the string length, because multibyte UTF-8 characters
-                // make the encoded body longer.
-                request.ContentLength = bytes.Length;
-                // The body is written outside the try, so a connection failure at this point
-                // escapes as a raw WebException, not as BACKEND_UNAVAILABLE.
-                using (var stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
-            }
-
             try
             {
+                if (body != null)
+                {
+                    var bytes = Encoding.UTF8.GetBytes(_json.Serialize(body));
+                    // Uses the byte count, not the string length, because multibyte UTF-8
+                    // characters make the encoded body longer.
+                    request.ContentLength = bytes.Length;
+                    // The body is written inside the try, so a connection failure at this point
+                    // is reported as BACKEND_UNAVAILABLE too.
+                    using (var stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
+                }
+
                 using (var response = (HttpWebResponse)request.GetResponse())
                 using (var stream = response.GetResponseStream())
                 using (var reader = new StreamReader(stream ?? Stream.Null, Encoding.UTF8))

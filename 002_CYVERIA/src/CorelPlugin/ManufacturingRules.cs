@@ -95,10 +95,10 @@ namespace CYVERIA.CorelPlugin
         {
             object value;
             double parsed;
-            // Values are turned into text and reparsed with the invariant culture, so numbers and
-            // numeric strings such as "2.5" are both read. Null parents, missing keys and text
+            // Values are turned into text and reparsed, both with the invariant culture, so numbers
+            // and numeric strings such as "2.5" are both read. Null parents, missing keys and text
             // that is not a number return the fallback.
-            if (values == null || !values.TryGetValue(key, out value) || !double.TryParse(Convert.ToString(value), NumberStyles.Float, CultureInfo.InvariantCulture, out parsed)) return fallback;
+            if (values == null || !values.TryGetValue(key, out value) || !double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out parsed)) return fallback;
             return parsed;
         }
     }

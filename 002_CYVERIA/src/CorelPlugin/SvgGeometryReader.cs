@@ -209,8 +209,9 @@ namespace CYVERIA.CorelPlugin
             List<string> parts = new List<string>();
             foreach (Match token in tokens) parts.Add(token.Value);
             // current is the pen position, start is where the subpath began (Z returns there), and
-            // lastControl is the previous curve's control point that S and T reflect.
-            int i = 0; char command = '\0'; GeometryPoint current = P(0, 0), start = P(0, 0); GeometryPoint lastControl = null;
+            // lastControl is the previous curve's control point that S and T reflect, and lastCubic
+            // tells whether that curve was a cubic (S reflects only those) or a quadratic (T).
+            int i = 0; char command = '\0'; GeometryPoint current = P(0, 0), start = P(0, 0); GeometryPoint lastControl = null; bool lastCubic = false;
             RawPath active = null;
             while (i < parts.Count)
             {
@@ -219,9 +220,10 @@ namespace CYVERIA.CorelPlugin
                 if (IsCommand(parts[i])) command = parts[i++][0];
                 else if (command == '\0') { i++; continue; }
                 bool relative = char.IsLower(command); char c = char.ToUpperInvariant(command);
-                // Z closes the subpath and returns the pen to its start; resetting command makes
-                // any numbers right after Z be skipped until the next letter.
-                if (c == 'Z') { if (active != null) { active.Closed = true; current = P(start.X, start.Y); } command = '\0'; lastControl = null; continue; }
+                // Z closes the subpath and returns the pen to its start, so a drawing command after
+                // it starts a new subpath there; resetting command makes any numbers right after Z
+                // be skipped until the next letter.
+                if (c == 'Z') { if (active != null) { active.Closed = true; current = P(start.X, start.Y); active = null; } command = '\0'; lastControl = null; continue; }
                 int count = ParameterCount(c);
                 // When too few tokens remain, the command is dropped and the leftover numbers are
                 // skipped one by one. A letter in operand position is picked up as the next
@@ -248,8 +250,8 @@ namespace CYVERIA.CorelPlugin
                     command = relative ? 'l' : 'L'; lastControl = null;
                     continue;
                 }
-                // A drawing command with no earlier M starts a subpath at the current pen, which
-                // is (0,0) at first.
+                // A drawing command with no earlier M, or right after Z, starts a subpath at the
+                // current pen, which is (0,0) at first.
                 if (active == null) { active = new RawPath(new[] { P(current.X, current.Y) }, false); paths.Add(active); start = P(current.X, current.Y); }
                 switch (c)
                 {
@@ -267,28 +269,28 @@ namespace CYVERIA.CorelPlugin
                             // All three points of a relative C are offsets from the segment's
                             // start, not from each other.
                             GeometryPoint c1 = Absolute(n[0], n[1], current, relative), c2 = Absolute(n[2], n[3], current, relative), p = Absolute(n[4], n[5], current, relative);
-                            SampleCubic(active.Points, current, c1, c2, p); current = p; lastControl = c2; break;
+                            SampleCubic(active.Points, current, c1, c2, p); current = p; lastControl = c2; lastCubic = true; break;
                         }
                     case 'S':
                         {
                             // The first control point mirrors the previous control point through
                             // the pen: pen (10,0) with previous control (8,2) gives (12,-2). With
-                            // no previous control it coincides with the pen.
-                            GeometryPoint c1 = lastControl == null ? P(current.X, current.Y) : P(2 * current.X - lastControl.X, 2 * current.Y - lastControl.Y);
+                            // no previous cubic control it coincides with the pen.
+                            GeometryPoint c1 = lastControl == null || !lastCubic ? P(current.X, current.Y) : P(2 * current.X - lastControl.X, 2 * current.Y - lastControl.Y);
                             GeometryPoint c2 = Absolute(n[0], n[1], current, relative), p = Absolute(n[2], n[3], current, relative);
-                            SampleCubic(active.Points, current, c1, c2, p); current = p; lastControl = c2; break;
+                            SampleCubic(active.Points, current, c1, c2, p); current = p; lastControl = c2; lastCubic = true; break;
                         }
                     case 'Q':
                         {
                             GeometryPoint q = Absolute(n[0], n[1], current, relative), p = Absolute(n[2], n[3], current, relative);
-                            SampleQuadratic(active.Points, current, q, p); current = p; lastControl = q; break;
+                            SampleQuadratic(active.Points, current, q, p); current = p; lastControl = q; lastCubic = false; break;
                         }
                     case 'T':
                         {
-                            // Mirrors the previous control point through the pen to build the
-                            // implied quadratic control.
-                            GeometryPoint q = lastControl == null ? P(current.X, current.Y) : P(2 * current.X - lastControl.X, 2 * current.Y - lastControl.Y), p = Absolute(n[0], n[1], current, relative);
-                            SampleQuadratic(active.Points, current, q, p); current = p; lastControl = q; break;
+                            // Mirrors the previous quadratic control point through the pen to
+                            // build the implied quadratic control; without one it is the pen.
+                            GeometryPoint q = lastControl == null || lastCubic ? P(current.X, current.Y) : P(2 * current.X - lastControl.X, 2 * current.Y - lastControl.Y), p = Absolute(n[0], n[1], current, relative);
+                            SampleQuadratic(active.Points, current, q, p); current = p; lastControl = q; lastCubic = false; break;
                         }
                     case 'A':
                         {
