@@ -34,7 +34,8 @@ namespace CYVERIA.CorelPlugin
             _baseUrl = (baseUrl ?? string.Empty).TrimEnd('/');
             _logger = logger;
             // The limit covers both Serialize and Deserialize. The import body carries the whole
-            // SVG text, which may reach 2097152 UTF-8 bytes before JSON escaping enlarges it.
+            // SVG text, which may reach SvgProcessor.MaximumBytes UTF-8 bytes before JSON escaping
+            // enlarges it.
             _json.MaxJsonLength = 4194304;
             // OR adds TLS 1.2 to the protocols already enabled, and the setting is process-wide,
             // so it affects every HttpWebRequest in the host process.
@@ -128,12 +129,12 @@ namespace CYVERIA.CorelPlugin
         }
 
         /// <summary>
-        /// Sends no token. A null currentVersion goes out as "1.020" in the query, but the returned
-        /// CurrentVersion falls back to the caller's null.
+        /// Sends no token. A null currentVersion goes out as PluginVersion.Display in the query, but
+        /// the returned CurrentVersion falls back to the caller's null.
         /// </summary>
         public PluginUpdateInfo GetUpdateInfo(string currentVersion, string locale)
         {
-            var query = "?current_version=" + Uri.EscapeDataString(currentVersion ?? "1.020") +
+            var query = "?current_version=" + Uri.EscapeDataString(currentVersion ?? PluginVersion.Display) +
                 "&locale=" + Uri.EscapeDataString(Localizer.NormalizeLocale(locale));
             var payload = Request("GET", "/api/plugin/corel/update" + query, null, null, "UPDATE_CHECK");
             // Sha256 is lowercased, so any comparison against a computed digest must use lowercase
@@ -165,7 +166,7 @@ namespace CYVERIA.CorelPlugin
             var svg = File.ReadAllText(design.FilePath, Encoding.UTF8);
             // Counts encoded bytes, not characters, so non-ASCII text reaches the limit sooner.
             // For example, 1,000,000 copies of 'é' encode to 2,000,000 bytes.
-            if (Encoding.UTF8.GetByteCount(svg) > 2097152)
+            if (Encoding.UTF8.GetByteCount(svg) > SvgProcessor.MaximumBytes)
                 throw new InvalidDataException("SVG_SIZE_LIMIT");
             // Blank fields get defaults, and any mode other than NeonFlex is sent as "box". Arch
             // falls back to process bitness, so a 32-bit host process reports x86 even on 64-bit
@@ -178,7 +179,7 @@ namespace CYVERIA.CorelPlugin
                 { "height_mm", design.HeightMm },
                 { "mode", design.Mode == ProjectMode.NeonFlex ? "neon-flex" : "box" },
                 { "locale", Localizer.NormalizeLocale(design.Locale) },
-                { "plugin_version", string.IsNullOrWhiteSpace(design.PluginVersion) ? "1.01" : design.PluginVersion },
+                { "plugin_version", string.IsNullOrWhiteSpace(design.PluginVersion) ? PluginVersion.MarketingVersion : design.PluginVersion },
                 { "host", string.IsNullOrWhiteSpace(design.Host) ? "coreldraw" : design.Host },
                 { "platform", string.IsNullOrWhiteSpace(design.Platform) ? "windows" : design.Platform },
                 { "arch", string.IsNullOrWhiteSpace(design.Architecture) ? (Environment.Is64BitProcess ? "x64" : "x86") : design.Architecture },
@@ -244,8 +245,8 @@ namespace CYVERIA.CorelPlugin
         }
 
         /// <summary>
-        /// Null string fields are sent as "unknown", or "1.01" for the version, so the body always
-        /// carries all eight keys. The reply is discarded.
+        /// Null string fields are sent as "unknown", or PluginVersion.MarketingVersion for the
+        /// version, so the body always carries all eight keys. The reply is discarded.
         /// </summary>
         public void ReportDiagnostic(PluginDiagnostic diagnostic, string accessToken)
         {
@@ -253,7 +254,7 @@ namespace CYVERIA.CorelPlugin
             Request("POST", "/api/plugin/corel/diagnostics", new Dictionary<string, object>
             {
                 { "stage", diagnostic.Stage ?? "unknown" },
-                { "plugin_version", diagnostic.PluginVersion ?? "1.01" },
+                { "plugin_version", diagnostic.PluginVersion ?? PluginVersion.MarketingVersion },
                 { "corel_version", diagnostic.CorelVersion ?? "unknown" },
                 { "corel_major_version", diagnostic.CorelMajorVersion ?? "unknown" },
                 { "exception_chain", diagnostic.ExceptionChain ?? "unknown" },
@@ -272,7 +273,7 @@ namespace CYVERIA.CorelPlugin
             Request("POST", "/api/plugin/corel/error-reports", new Dictionary<string, object>
             {
                 { "stage", diagnostic.Stage ?? "unknown" },
-                { "plugin_version", diagnostic.PluginVersion ?? "1.01" },
+                { "plugin_version", diagnostic.PluginVersion ?? PluginVersion.MarketingVersion },
                 { "corel_version", diagnostic.CorelVersion ?? "unknown" },
                 { "corel_major_version", diagnostic.CorelMajorVersion ?? "unknown" },
                 { "exception_chain", diagnostic.ExceptionChain ?? "unknown" },
@@ -319,7 +320,7 @@ namespace CYVERIA.CorelPlugin
             request.Method = method;
             request.Accept = "application/json";
             request.ContentType = "application/json; charset=utf-8";
-            request.UserAgent = "CYVERIA-CorelDRAW-Bridge/1.020";
+            request.UserAgent = PluginVersion.UserAgent;
             request.Timeout = 12000;
             request.ReadWriteTimeout = 12000;
             // With redirects off, a 3xx reply comes back as a normal response, and its body is

@@ -107,7 +107,7 @@ namespace CYVERIA.CorelPlugin
             try
             {
                 dynamic result = Convert.ToDouble(
-                    _application.ConvertUnits(value, EnumValue("cdrUnit", 3), EnumValue("cdrUnit", targetUnit)),
+                    _application.ConvertUnits(value, EnumValue("cdrUnit", CdrMillimeter), EnumValue("cdrUnit", targetUnit)),
                     CultureInfo.InvariantCulture);
                 return result;
             }

@@ -23,9 +23,9 @@ namespace CYVERIA.CorelPlugin
         {
             switch (exportRange)
             {
-                case 1:
+                case CdrCurrentPage:
                     return "cdrCurrentPage";
-                case 2:
+                case CdrSelection:
                     return "cdrSelection";
                 default:
                     return exportRange.ToString(CultureInfo.InvariantCulture);
@@ -119,9 +119,9 @@ namespace CYVERIA.CorelPlugin
         {
             try
             {
-                // Unit code 3 is the conversion target. The fallback table gives code 3 a factor
-                // of 1.0, so both paths agree on millimetres.
-                return Convert.ToDouble(_application.ConvertUnits(value, EnumValue("cdrUnit", sourceUnit), EnumValue("cdrUnit", 3)), CultureInfo.InvariantCulture);
+                // CdrMillimeter, code 3, is the conversion target. The fallback table gives code 3
+                // a factor of 1.0, so both paths agree on millimetres.
+                return Convert.ToDouble(_application.ConvertUnits(value, EnumValue("cdrUnit", sourceUnit), EnumValue("cdrUnit", CdrMillimeter)), CultureInfo.InvariantCulture);
             }
             catch (Exception exception)
             {

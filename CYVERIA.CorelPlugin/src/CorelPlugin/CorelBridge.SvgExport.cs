@@ -45,7 +45,7 @@ namespace CYVERIA.CorelPlugin
             Exception exportExFailure = null;
             try
             {
-                dynamic exportedDocument = BeginSvgExport(document, output, 2);
+                dynamic exportedDocument = BeginSvgExport(document, output, CdrSelection);
                 // A null result is turned into an exception, so it enters the same fallback chain
                 // as a thrown error.
                 if (exportedDocument == null)
@@ -64,7 +64,7 @@ namespace CYVERIA.CorelPlugin
                 TryDeleteFile(output);
                 try
                 {
-                    ExportSvgDirect(document, output, 2);
+                    ExportSvgDirect(document, output, CdrSelection);
                     EnsureSvgWasWritten(output);
                     _logger.Info("svg-export fallback=document.Export result=success");
                 }

@@ -46,7 +46,7 @@ namespace CYVERIA.CorelPlugin
 
                 // The unit is set before SetSize, so the snapshot's width and height are read in
                 // this unit.
-                temporaryDocument.Unit = EnumValue("cdrUnit", 3);
+                temporaryDocument.Unit = EnumValue("cdrUnit", CdrMillimeter);
                 dynamic page = temporaryDocument.ActivePage;
                 if (page == null)
                 {
@@ -72,7 +72,7 @@ namespace CYVERIA.CorelPlugin
                 try
                 {
                     exportFilter = BeginSvgExport(
-                        temporaryDocument, output, 1);
+                        temporaryDocument, output, CdrCurrentPage);
                     if (exportFilter == null)
                     {
                         throw new IOException(
@@ -91,7 +91,7 @@ namespace CYVERIA.CorelPlugin
                     try
                     {
                         ExportSvgDirect(
-                            temporaryDocument, output, 1);
+                            temporaryDocument, output, CdrCurrentPage);
                         EnsureSvgWasWritten(output);
                     }
                     catch (Exception fallbackFailure)

@@ -215,7 +215,7 @@ namespace CYVERIA.CorelPlugin
 
         /// <summary>
         /// Solves a + t·r = c + u·s using 2D cross products. It returns true, with the meeting
-        /// point, when both t and u lie within [0,1] plus 0.001 slack on either side.
+        /// point, when both t and u lie within [0,1] plus Epsilon slack on either side.
         /// </summary>
         public static bool SegmentIntersection(GeometryPoint a, GeometryPoint b, GeometryPoint c, GeometryPoint d, out GeometryPoint point, out bool touching)
         {
@@ -252,14 +252,14 @@ namespace CYVERIA.CorelPlugin
             // and u = 2/4, and the point is (1,0).
             var t = Cross(qp.X, qp.Y, s.X, s.Y) / denominator;
             var u = Cross(qp.X, qp.Y, r.X, r.Y) / denominator;
-            if (t < -0.001 || t > 1.001 || u < -0.001 || u > 1.001)
+            if (t < -Epsilon || t > 1 + Epsilon || u < -Epsilon || u > 1 + Epsilon)
             {
                 return false;
             }
             point = new GeometryPoint(a.X + (t * r.X), a.Y + (t * r.Y));
             // Touching means the meeting point lies within about 0.001 of an end of either
             // segment, not strictly inside both.
-            touching = t <= Epsilon || t >= 0.999 || u <= Epsilon || u >= 0.999;
+            touching = t <= Epsilon || t >= 1 - Epsilon || u <= Epsilon || u >= 1 - Epsilon;
             return true;
         }
 

@@ -136,9 +136,9 @@ namespace CYVERIA.CorelPlugin
         }
 
         /// <summary>
-        /// Tests every segment of a against every segment of b and merges hits within 0.001.
-        /// onlyTouching stays true when there are no hits or when every hit is a touch contact, so
-        /// callers check the point count first.
+        /// Tests every segment of a against every segment of b and merges hits within
+        /// GeometryMath.Epsilon. onlyTouching stays true when there are no hits or when every hit is
+        /// a touch contact, so callers check the point count first.
         /// </summary>
         public static IList<GeometryPoint> Intersections(GeometryPath a, GeometryPath b, out bool onlyTouching)
         {
@@ -154,7 +154,7 @@ namespace CYVERIA.CorelPlugin
                     GeometryPoint point; bool touching;
                     if (GeometryMath.SegmentIntersection(a.Points[i], a.Points[(i + 1) % a.Points.Count], b.Points[j], b.Points[(j + 1) % b.Points.Count], out point, out touching))
                     {
-                        GeometryMath.AddUnique(result, point, 0.001);
+                        GeometryMath.AddUnique(result, point, GeometryMath.Epsilon);
                         if (!touching) onlyTouching = false;
                     }
                 }
@@ -162,9 +162,9 @@ namespace CYVERIA.CorelPlugin
         }
 
         /// <summary>
-        /// Brute-force minimum over all segment pairs. Any distance at or below 0.001 ends the
-        /// search and returns exactly 0. With no segments on either side it returns double.MaxValue
-        /// and both points stay null.
+        /// Brute-force minimum over all segment pairs. Any distance at or below GeometryMath.Epsilon
+        /// ends the search and returns exactly 0. With no segments on either side it returns
+        /// double.MaxValue and both points stay null.
         /// </summary>
         public static double MinimumDistance(GeometryPath a, GeometryPath b, out GeometryPoint onA, out GeometryPoint onB)
         {
@@ -176,7 +176,7 @@ namespace CYVERIA.CorelPlugin
                 {
                     GeometryPoint pa, pb;
                     double d = GeometryMath.SegmentDistance(a.Points[i], a.Points[(i + 1) % a.Points.Count], b.Points[j], b.Points[(j + 1) % b.Points.Count], out pa, out pb);
-                    if (d < best) { best = d; onA = pa; onB = pb; if (d <= 0.001) return 0; }
+                    if (d < best) { best = d; onA = pa; onB = pb; if (d <= GeometryMath.Epsilon) return 0; }
                 }
             return best;
         }

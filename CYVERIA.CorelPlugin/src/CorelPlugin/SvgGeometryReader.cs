@@ -127,7 +127,7 @@ namespace CYVERIA.CorelPlugin
                         // An outline whose ends meet within 0.001 mm is closed even without Z, and
                         // the repeated end is dropped: polyline (0,0)(10,0)(10,10)(0,0) becomes a
                         // closed three-point outline.
-                        if (points.Count > 1 && GeometryMath.NearlyEqual(points[0], points[points.Count - 1], 0.001))
+                        if (points.Count > 1 && GeometryMath.NearlyEqual(points[0], points[points.Count - 1], GeometryMath.Epsilon))
                         {
                             raw.Closed = true;
                             points.RemoveAt(points.Count - 1);
@@ -411,7 +411,7 @@ namespace CYVERIA.CorelPlugin
                     {
                         // Containment is tested cheaply by bounds first, then by whether this
                         // outline's first point lies inside the other.
-                        if (other == path || !GeometryMath.BoundsContains(other.Bounds, path.Bounds, 0.001) || !GeometryMath.PointInPolygon(path.Points[0], other.Points)) continue;
+                        if (other == path || !GeometryMath.BoundsContains(other.Bounds, path.Bounds, GeometryMath.Epsilon) || !GeometryMath.PointInPolygon(path.Points[0], other.Points)) continue;
                         depth++;
                         // The immediate parent is the smallest containing outline by absolute
                         // area; depth counts all containers.

@@ -1,6 +1,6 @@
 /*
  * Holds descriptive client details as settable strings; Create fills each one from its arguments
- * except PluginVersion, which it always sets to a fixed value.
+ * except PluginVersion, which it always sets to PluginVersion.MarketingVersion.
  */
 namespace CYVERIA.Shared
 {
@@ -8,7 +8,7 @@ namespace CYVERIA.Shared
     {
         public static ClientMetadata Create(string host, string platform, string architecture, string locale, string hostVersion)
         {
-            return new ClientMetadata { Host = host, Platform = platform, Architecture = architecture, Locale = locale, HostVersion = hostVersion, PluginVersion = "1.01" };
+            return new ClientMetadata { Host = host, Platform = platform, Architecture = architecture, Locale = locale, HostVersion = hostVersion, PluginVersion = CYVERIA.Shared.PluginVersion.MarketingVersion };
         }
         public string Host { get; set; }
         public string Platform { get; set; }
