@@ -106,10 +106,9 @@ namespace CYVERIA.CorelPlugin
         {
             try
             {
-                dynamic result = Convert.ToDouble(
+                return Convert.ToDouble(
                     _application.ConvertUnits(value, EnumValue("cdrUnit", CdrMillimeter), EnumValue("cdrUnit", targetUnit)),
                     CultureInfo.InvariantCulture);
-                return result;
             }
             catch
             {

@@ -18,13 +18,12 @@ using System.Windows.Controls;
 namespace CYVERIA.CorelPlugin {
     public sealed partial class CorelBridge {
         private void ExportSvgDirect(object document, string output, int exportRange) {
-            object coreDocument = document;
             Type documentType = EnsureInteropType("IVGDocument");
-            object resolvedDocument = coreDocument;
+            object resolvedDocument = document;
             // Rebinding through IUnknown happens only for a COM object that does not already match
             // the interface, while a non-COM object goes straight to late binding.
-            if (documentType != null && !documentType.IsInstanceOfType(resolvedDocument) && Marshal.IsComObject(coreDocument)) {
-                IntPtr unknown = Marshal.GetIUnknownForObject(coreDocument);
+            if (documentType != null && !documentType.IsInstanceOfType(resolvedDocument) && Marshal.IsComObject(document)) {
+                IntPtr unknown = Marshal.GetIUnknownForObject(document);
                 try {
                     resolvedDocument = Marshal.GetTypedObjectForIUnknown(unknown, documentType);
                 } finally {

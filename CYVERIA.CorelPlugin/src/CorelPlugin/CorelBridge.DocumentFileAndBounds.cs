@@ -61,8 +61,8 @@ namespace CYVERIA.CorelPlugin
         /// </summary>
         public SelectionBounds GetSelectionBoundsInMillimeters()
         {
-            dynamic doc = ((dynamic)_application).ActiveDocument;
-            dynamic range = ((dynamic)_application).ActiveSelectionRange;
+            dynamic doc = _application.ActiveDocument;
+            dynamic range = _application.ActiveSelectionRange;
 
             // The null checks come first, and the short-circuit order means range.Count is never
             // read on a null range.

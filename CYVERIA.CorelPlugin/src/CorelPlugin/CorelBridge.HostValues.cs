@@ -43,7 +43,7 @@ namespace CYVERIA.CorelPlugin
         private static string ReadPageUnit(dynamic document)
         {
             // Any failure in the chain, including a missing active page, returns "n/a".
-            try { return (string)CorelBridge.UnitName(CorelBridge.SafeInt(document.ActivePage.Unit)); }
+            try { return UnitName(SafeInt(document.ActivePage.Unit)); }
             catch { return "n/a"; }
         }
 
