@@ -45,14 +45,14 @@ namespace CYVERIA.CorelPlugin
             Exception exportExFailure = null;
             try
             {
-                dynamic exportedDocument = BeginSvgExport(document, output, CdrSelection);
+                dynamic exportFilter = BeginSvgExport(document, output, CdrSelection);
                 // A null result is turned into an exception, so it enters the same fallback chain
                 // as a thrown error.
-                if (exportedDocument == null)
+                if (exportFilter == null)
                 {
                     throw new IOException("COREL_EXPORT_FILTER_UNAVAILABLE");
                 }
-                exportedDocument.Finish();
+                exportFilter.Finish();
                 EnsureSvgWasWritten(output);
             }
             catch (Exception ex)

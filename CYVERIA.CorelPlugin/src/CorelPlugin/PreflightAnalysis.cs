@@ -97,13 +97,12 @@ namespace CYVERIA.CorelPlugin
             }
             foreach (var path in geometry.Paths)
             {
-                // True when every coordinate is finite, so the test below fires on its negation.
-                bool invalidPoint = path.Points.All(point => !double.IsNaN(point.X) && !double.IsInfinity(point.X) && !double.IsNaN(point.Y) && !double.IsInfinity(point.Y));
+                bool allPointsFinite = path.Points.All(point => !double.IsNaN(point.X) && !double.IsInfinity(point.X) && !double.IsNaN(point.Y) && !double.IsInfinity(point.Y));
                 // A closed outline needs three points to enclose area and an open one needs two to
                 // make a segment. A length at or below epsilon also counts as degenerate. The
                 // location is the first point, or none for an empty path.
                 int minimumPoints = path.Closed ? 3 : 2;
-                if (!invalidPoint || path.Points.Count < minimumPoints || path.LengthMm <= context.Rules.GeometryEpsilonMm)
+                if (!allPointsFinite || path.Points.Count < minimumPoints || path.LengthMm <= context.Rules.GeometryEpsilonMm)
                 {
                     context.Add("DEGENERATE", IssueSeverity.Error, "issue.DEGENERATE", false, new[] { path.Id }, path.Points.Take(1));
                 }

@@ -48,8 +48,8 @@ namespace CYVERIA.CorelPlugin
                 // Duplicates are the only error raised here, and the marker sits at the centre of
                 // the first path's bounds.
                 if (PreflightCommon.AreDuplicates(a, b, context.Rules.GeometryEpsilonMm)) { context.Add("DUPLICATE", IssueSeverity.Error, "issue.DUPLICATE", false, new[] { a.Id, b.Id }, new[] { Center(a.Bounds) }); continue; }
-                bool intersects;
-                var crossings = PreflightCommon.Intersections(a, b, out intersects);
+                bool onlyTouching;
+                var crossings = PreflightCommon.Intersections(a, b, out onlyTouching);
                 if (crossings.Count > 0)
                 {
                     // A pair only meets end to end when every crossing lies within the
@@ -147,10 +147,10 @@ namespace CYVERIA.CorelPlugin
             // first and last point. The upper bound is inclusive in the loop, so an open two-point
             // path gets start 1 and end 0 and tests nothing.
             var start = path.Closed ? 0 : 1;
-            var endExclusive = path.Closed ? path.Points.Count - 1 : path.Points.Count - 2;
+            var end = path.Closed ? path.Points.Count - 1 : path.Points.Count - 2;
             var tightCurves = new List<GeometryPoint>();
             var cornerPoints = new List<GeometryPoint>();
-            for (var index = start; index <= endExclusive; index++)
+            for (var index = start; index <= end; index++)
             {
                 var a = path.Points[(index - 1 + path.Points.Count) % path.Points.Count];
                 var b = path.Points[index];
